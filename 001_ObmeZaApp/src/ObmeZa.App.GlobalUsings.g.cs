@@ -1,0 +1,8 @@
+global using global::System;
+global using global::System.Collections.Generic;
+global using global::System.IO;
+global using global::System.Linq;
+global using global::System.Threading;
+global using global::System.Threading.Tasks;
+global using global::Microsoft.Win32;
+global using global::Wpf.Ui.Controls;
