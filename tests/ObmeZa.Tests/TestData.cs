@@ -25,3 +25,23 @@ internal static class TestData
         return path;
     }
 }
+
+/// <summary>A TunnelManager over a fresh data root, joined as Program joins it.</summary>
+internal sealed class ManagerFixture : IDisposable
+{
+    public ManagerFixture()
+    {
+        DataRoot = TestData.TempDirectory();
+        Manager = new ObmeZa.Service.TunnelManager(DataRoot,
+            new ObmeZa.Service.Interop.ServiceController(ObmeZa.Service.Program.TunnelServiceExecutable),
+            new ObmeZa.Service.Net.LocalNetworkInspector(Microsoft.Extensions.Logging.Abstractions.NullLogger<ObmeZa.Service.Net.LocalNetworkInspector>.Instance),
+            new ObmeZa.Service.Net.GatewayPinger(Microsoft.Extensions.Logging.Abstractions.NullLogger<ObmeZa.Service.Net.GatewayPinger>.Instance),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<ObmeZa.Service.TunnelManager>.Instance);
+    }
+
+    public string DataRoot { get; }
+
+    public ObmeZa.Service.TunnelManager Manager { get; }
+
+    public void Dispose() => Manager.Dispose();
+}
