@@ -29,9 +29,9 @@ internal static class TestData
 /// <summary>A TunnelManager over a fresh data root, joined as Program joins it.</summary>
 internal sealed class ManagerFixture : IDisposable
 {
-    public ManagerFixture()
+    public ManagerFixture(string? dataRoot = null)
     {
-        DataRoot = TestData.TempDirectory();
+        DataRoot = dataRoot ?? TestData.TempDirectory();
         Manager = new ObmeZa.Service.TunnelManager(DataRoot,
             new ObmeZa.Service.Interop.ServiceController(ObmeZa.Service.Program.TunnelServiceExecutable),
             new ObmeZa.Service.Net.LocalNetworkInspector(Microsoft.Extensions.Logging.Abstractions.NullLogger<ObmeZa.Service.Net.LocalNetworkInspector>.Instance),
