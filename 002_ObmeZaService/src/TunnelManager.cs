@@ -376,15 +376,14 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
             var options = LoadOptions(name);
             if (options.TotpSecret is not null)
                 VerifyCode(name, options.TotpSecret, totpCode);
+            if (runtime.State is TunnelState.Starting or TunnelState.Running)
+                return;
 
             options.FullTunnelIpv4 = fullTunnelIpv4;
             options.FullTunnelIpv6 = fullTunnelIpv6;
             options.Lockdown = lockdown;
             SaveOptions(name, options);
             CheckTunnelMode(config, options);
-
-            if (runtime.State is TunnelState.Starting or TunnelState.Running)
-                return;
 
             ProtectedStateFiles.WriteAllText(RuntimeConfigPath(name), BuildRuntimeConfig(config, options).ToWgQuick(),
                 FileProtection.Private);
