@@ -278,7 +278,7 @@ public sealed class TunnelFlowViewB : FrameworkElement
     }
 
     private static bool NeedsAnimation(TunnelState state) =>
-        state is TunnelState.Connecting or TunnelState.Running or TunnelState.Stopping;
+        state is TunnelState.Starting or TunnelState.Running or TunnelState.Stopping;
 
     private void OnFrame(object? sender, EventArgs e)
     {
@@ -301,7 +301,7 @@ public sealed class TunnelFlowViewB : FrameworkElement
         AnimationFrames++;
 
         // Stopping uses the same amber pending look and fixed load as Connecting.
-        var connecting = State is TunnelState.Connecting or TunnelState.Stopping;
+        var connecting = State is TunnelState.Starting or TunnelState.Stopping;
 
         // Real traffic drives phase speed, particle count and brightness.
         // Throughput is mapped logarithmically so light background traffic stays visible and heavy traffic saturates slowly.
@@ -436,7 +436,7 @@ public sealed class TunnelFlowViewB : FrameworkElement
             case TunnelState.Running:
                 DrawTube(drawingContext, Palette.Running, width, center, spread, 1, through: false);
                 break;
-            case TunnelState.Connecting or TunnelState.Stopping:
+            case TunnelState.Starting or TunnelState.Stopping:
                 DrawTube(drawingContext, Palette.Pending, width, center, spread,
                     0.78 + 0.22 * ((Math.Sin(_elapsedSeconds * 2.6) + 1) / 2), through: true);
                 break;

@@ -116,10 +116,10 @@ public static class Formatting
    {
       return state switch
       {
-         TunnelState.Connected => "Verbunden",
-         TunnelState.Connecting => "Verbindet …",
-         TunnelState.Disconnecting => "Trennt …",
-         TunnelState.Disconnected => "Getrennt",
+         TunnelState.Running => "Verbunden",
+         TunnelState.Starting => "Verbindet …",
+         TunnelState.Stopping => "Trennt …",
+         TunnelState.Stopped => "Getrennt",
          TunnelState.Failed => "Fehler",
          _ => "Unbekannt"
       };
@@ -130,10 +130,10 @@ public static class Formatting
    {
       return state switch
       {
-         TunnelState.Connected => "verbunden",
-         TunnelState.Connecting => "verbindet …",
-         TunnelState.Disconnecting => "trennt …",
-         TunnelState.Disconnected => "getrennt",
+         TunnelState.Running => "verbunden",
+         TunnelState.Starting => "verbindet …",
+         TunnelState.Stopping => "trennt …",
+         TunnelState.Stopped => "getrennt",
          TunnelState.Failed => "Fehler",
          _ => "unbekannt"
       };

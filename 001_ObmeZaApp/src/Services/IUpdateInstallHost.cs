@@ -42,7 +42,7 @@ public interface IUpdateInstallHost
     Task ReconnectAsync(IReadOnlyList<string> names, CancellationToken ct);
 
     /// <summary>Surfaces an update message to the user.</summary>
-    void Report(string title, string message, bool isError);
+    void Report(string title, string message, bool error = false);
 
     /// <summary>Exits the application.</summary>
     void Shutdown();

@@ -345,7 +345,7 @@ public sealed class UpdateCoordinator : ObservableObject, IDisposable
         // BuildStatusText, which reads State.
         _uiState = IsConfigured
 
-            ? UpdateUiState.NotChecked
+            ? UpdateUiState.Idle
 
             : UpdateUiState.NotConfigured;
 

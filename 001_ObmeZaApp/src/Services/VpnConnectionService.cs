@@ -172,11 +172,11 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
 
     private void OnDisconnected(object? sender, JsonRpcDisconnectedEventArgs e)
     {
-        if (!ReferenceEquals(sender, _rpc))
+        if (_rpc is not { } rpc || !ReferenceEquals(sender, rpc))
             return;
         _manager = null;
         _rpc = null;
-        ((JsonRpc)sender).Dispose();
+        rpc.Dispose();
         Post(() => AvailabilityChanged?.Invoke(this, EventArgs.Empty));
         ScheduleReconnect();
     }

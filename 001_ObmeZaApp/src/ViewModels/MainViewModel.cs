@@ -221,7 +221,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
             }
 
             // Only the first active tunnel is named.
-            TunnelViewModel? active = Tunnels.FirstOrDefault(t => t.State == TunnelState.Active);
+            TunnelViewModel? active = Tunnels.FirstOrDefault(t => t.State == TunnelState.Running);
             if (active is not null)
             {
                 return "Verbunden mit " + active.Name;
@@ -750,6 +750,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
                     return;
                 }
 
+                // The last pass asks for no code it could not send any more.
+                if (attempt == MaxTotpAttempts - 1)
+                {
+                    break;
+                }
+
                 // An empty or cancelled entry ends the attempt without a message.
                 code = _dialogs.ShowTotpCode(
                     "Einmalcode eingeben",
@@ -930,7 +936,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
 
             try
             {
-                await _service.ConfirmTotpSetupAsync(tunnel.Name, code).ConfigureAwait(true);
+                await _service.ConfirmTotpSetupAsync(tunnel.Name, code, setup.SetupId).ConfigureAwait(true);
                 await ReloadAsync().ConfigureAwait(true);
                 ShowMessage(
                     "Einmalcode eingerichtet",
@@ -1192,12 +1198,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
 
         // Errors of the selected tunnel raise no notification here. State events for names that
         // are not listed are ignored.
-        if (e.State == TunnelState.Error && !string.IsNullOrWhiteSpace(e.LastError) && !ReferenceEquals(tunnel, SelectedTunnel))
+        if (e.State == TunnelState.Failed && !string.IsNullOrWhiteSpace(e.LastError) && !ReferenceEquals(tunnel, SelectedTunnel))
         {
             ShowMessage("Verbindung fehlgeschlagen: " + tunnel.Name, e.LastError, true);
         }
 
-        if (e.State == TunnelState.Active)
+        if (e.State == TunnelState.Running)
         {
             // A working connection makes a pending restart offer obsolete. That offer cannot be
             // dismissed by the user.

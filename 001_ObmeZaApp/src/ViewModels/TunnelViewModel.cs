@@ -655,7 +655,7 @@ public sealed class TunnelViewModel : ObservableObject
             _rxBytes = 0;
             _txBytes = 0;
             ResetThroughput();
-            OnPropertiesChanged(nameof(StatusLine), nameof(ValuesText), nameof(HasValues), nameof(StatusValueText), nameof(StatusHintText), nameof(HasStatusHint), nameof(TrafficDownText), nameof(TrafficUpText), nameof(HasTraffic), nameof(HasLatency), nameof(MetricsText), nameof(HasMetrics), nameof(StateAndDurationText));
+            OnPropertiesChanged(nameof(StatusLine), nameof(DurationText), nameof(TrafficText), nameof(LatencyText), nameof(ValuesText), nameof(HasValues), nameof(StatusValueText), nameof(StatusHintText), nameof(HasStatusHint), nameof(TrafficDownText), nameof(TrafficUpText), nameof(HasTraffic), nameof(HasLatency), nameof(MetricsText), nameof(HasMetrics), nameof(StateAndDurationText));
         }
 
         if (state == TunnelState.Starting)
