@@ -7,7 +7,8 @@
  * State lives in a folder ($OBMEZA_HOST_STUB_DIR, default /tmp/obmeza-host-stub):
  *   services/<name>      the binary path (command line) of a created service
  *   services/<name>.pid  the process started for it
- *   adapters/<name>      present while WireGuardTunnelService runs; holds its configuration path
+ *   adapters/<name>      written by WireGuardTunnelService: "<pid> <configuration path>"; the adapter
+ *                        is up while that process lives
  * A started service is a real child process; it counts as running while that process lives and is
  * stopped with SIGTERM. No traffic flows, so counters and handshake stay 0. Windows error numbers
  * are handed back through errno.
@@ -133,23 +134,29 @@ static int service_exists(const char *name)
     return access(path, F_OK) == 0;
 }
 
-static pid_t service_pid(const char *name)
+/* A process that ended but was not reaped yet no longer runs. */
+static int process_alive(pid_t pid)
 {
-    char path[PATH_MAX], text[32], stat_path[64], stat[512];
-    state_path(path, sizeof path, "services", name, ".pid");
-    if (!read_text(path, text, sizeof text))
-        return 0;
-    pid_t pid = (pid_t)atol(text);
+    char stat_path[64], stat[512];
     if (pid <= 0 || kill(pid, 0) != 0)
         return 0;
-    /* A process that ended but was not reaped yet no longer runs. */
     snprintf(stat_path, sizeof stat_path, "/proc/%d/stat", (int)pid);
     if (read_text(stat_path, stat, sizeof stat)) {
         char *end = strrchr(stat, ')');
         if (end != NULL && (end[2] == 'Z' || end[2] == 'X'))
             return 0;
     }
-    return pid;
+    return 1;
+}
+
+static pid_t service_pid(const char *name)
+{
+    char path[PATH_MAX], text[32];
+    state_path(path, sizeof path, "services", name, ".pid");
+    if (!read_text(path, text, sizeof text))
+        return 0;
+    pid_t pid = (pid_t)atol(text);
+    return process_alive(pid) ? pid : 0;
 }
 
 void *OpenSCManagerW(const wchar16 *machine, const wchar16 *database, uint32_t access_mask)
@@ -393,7 +400,7 @@ static void adapter_name(const char *config_path, char *out, size_t size)
 
 unsigned char WireGuardTunnelService(const wchar16 *config_file)
 {
-    char config[PATH_MAX], name[256], marker[PATH_MAX];
+    char config[PATH_MAX], name[256], marker[PATH_MAX], text[PATH_MAX + 32];
     to_utf8(config_file, config, sizeof config);
     if (access(config, R_OK) != 0) {
         errno = ERROR_FILE_NOT_FOUND;
@@ -402,7 +409,8 @@ unsigned char WireGuardTunnelService(const wchar16 *config_file)
     adapter_name(config, name, sizeof name);
     state_path(marker, sizeof marker, "adapters", name, "");
     signal(SIGTERM, on_terminate);
-    write_text(marker, config);
+    snprintf(text, sizeof text, "%d %s", (int)getpid(), config);
+    write_text(marker, text);
     /* Polled rather than pause(): the signal may reach another thread of the calling process. */
     while (!tunnel_stop)
         usleep(100000);
@@ -412,13 +420,26 @@ unsigned char WireGuardTunnelService(const wchar16 *config_file)
 
 /* ---------- wireguard.dll ---------- */
 
+/* The configuration path of an adapter whose tunnel process still runs, else 0. */
+static int adapter_config(const char *name, char *config, size_t size)
+{
+    char marker[PATH_MAX], text[PATH_MAX + 32];
+    state_path(marker, sizeof marker, "adapters", name, "");
+    if (strchr(name, '/') != NULL || !read_text(marker, text, sizeof text))
+        return 0;
+    char *space = strchr(text, ' ');
+    if (space == NULL || !process_alive((pid_t)atol(text)))
+        return 0;
+    snprintf(config, size, "%s", space + 1);
+    return 1;
+}
+
 void *WireGuardOpenAdapter(const wchar16 *name)
 {
     handle *h = calloc(1, sizeof *h);
-    char marker[PATH_MAX];
+    char config[PATH_MAX];
     to_utf8(name, h->name, sizeof h->name);
-    state_path(marker, sizeof marker, "adapters", h->name, "");
-    if (strchr(h->name, '/') != NULL || access(marker, F_OK) != 0) {
+    if (!adapter_config(h->name, config, sizeof config)) {
         free(h);
         errno = ERROR_FILE_NOT_FOUND;
         return NULL;
@@ -439,13 +460,12 @@ void WireGuardCloseAdapter(void *adapter)
 int WireGuardGetConfiguration(void *adapter, unsigned char *buffer, uint32_t *bytes)
 {
     handle *h = adapter;
-    char marker[PATH_MAX], config[PATH_MAX], line[4096];
+    char config[PATH_MAX], line[4096];
     uint32_t allowed[256];
     uint32_t peers = 0;
     if (h == NULL)
         return fail(ERROR_INVALID_HANDLE);
-    state_path(marker, sizeof marker, "adapters", h->name, "");
-    if (!read_text(marker, config, sizeof config))
+    if (!adapter_config(h->name, config, sizeof config))
         return fail(ERROR_FILE_NOT_FOUND);
     FILE *f = fopen(config, "r");
     if (f == NULL)

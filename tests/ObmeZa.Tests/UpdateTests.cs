@@ -94,7 +94,8 @@ public class UpdateTests : IDisposable
         var expected = Path.Combine(dataRoot, "updates", "1.4.0", "SolteVanSetup-1.4.0.exe");
         Assert.Equal(expected, status.PackagePath);
         Assert.Equal("setup", File.ReadAllText(expected));
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(expected));
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(expected));
         Assert.True(await preparer.IsUpdateStagingSupportedAsync());
     }
 
