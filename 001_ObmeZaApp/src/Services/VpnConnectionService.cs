@@ -29,7 +29,7 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
     private SynchronizationContext? _context;
     private JsonRpc? _rpc;
     private ITunnelManager? _manager;
-    private bool _reconnecting;
+    private volatile bool _reconnecting;
 
     public VpnConnectionService(string pipeName = DefaultPipeName)
     {
@@ -114,6 +114,7 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
         _rpc?.Dispose();
     }
 
+    /// <param name="announce">From the reconnect loop: raise AvailabilityChanged on success.</param>
     private async Task<bool> ConnectAsync(bool announce)
     {
         await _connectGate.WaitAsync().ConfigureAwait(false);
@@ -132,7 +133,8 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
             catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException)
             {
                 await pipe.DisposeAsync().ConfigureAwait(false);
-                ScheduleReconnect();
+                if (!announce)
+                    ScheduleReconnect();
                 return false;
             }
             catch
@@ -154,7 +156,8 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
             catch (Exception ex) when (ex is ConnectionLostException or RemoteInvocationException)
             {
                 rpc.Dispose();
-                ScheduleReconnect();
+                if (!announce)
+                    ScheduleReconnect();
                 return false;
             }
 
@@ -181,6 +184,7 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
         ScheduleReconnect();
     }
 
+    /// <summary>Tries again every few seconds until the service answers; one loop at a time.</summary>
     private void ScheduleReconnect()
     {
         if (_reconnecting || _disposal.IsCancellationRequested)
@@ -190,14 +194,11 @@ public sealed class VpnConnectionService : IUpdatePreparationGateway, IDisposabl
         {
             try
             {
-                while (!IsAvailable && !_disposal.IsCancellationRequested)
+                do
                 {
                     await Task.Delay(ReconnectInterval, _disposal.Token).ConfigureAwait(false);
-                    _reconnecting = false;
-                    if (await ConnectAsync(true).ConfigureAwait(false))
-                        return;
-                    _reconnecting = true;
                 }
+                while (!await ConnectAsync(true).ConfigureAwait(false));
             }
             catch (Exception)
             {
