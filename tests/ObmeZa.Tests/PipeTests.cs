@@ -79,6 +79,19 @@ public class PipeTests : IDisposable
     }
 
     [Fact]
+    public async Task Pipe_OffersOnlyTheContractNotTheHostsMethods()
+    {
+        using var client = await ConnectAsync();
+        await using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", _pipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        using var rpc = StreamJsonRpc.JsonRpc.Attach(pipe);
+
+        foreach (var method in new[] { "StopAsync", "Dispose" })
+            await Assert.ThrowsAsync<StreamJsonRpc.RemoteMethodNotFoundException>(() => rpc.InvokeAsync(method));
+        Assert.Empty(await rpc.InvokeAsync<List<TunnelSummary>>("ListAsync"));
+    }
+
+    [Fact]
     public async Task Client_ReconnectsWhenTheServiceComesBack()
     {
         using var client = await ConnectAsync();

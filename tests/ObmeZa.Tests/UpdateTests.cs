@@ -86,7 +86,7 @@ public class UpdateTests : IDisposable
     {
         var dataRoot = TestData.TempDirectory();
         Publish("1.4.0", Encoding.UTF8.GetBytes("setup"));
-        using var preparer = new UpdatePreparer(dataRoot, Verifier(), _server);
+        var preparer = new UpdatePreparer(dataRoot, Verifier(), _server);
 
         var status = await PrepareAsync(preparer, "1.4.0");
 
@@ -104,7 +104,7 @@ public class UpdateTests : IDisposable
     {
         var dataRoot = TestData.TempDirectory();
         Publish("1.4.0", Encoding.UTF8.GetBytes("setup"), sha256: new string('0', 64));
-        using var preparer = new UpdatePreparer(dataRoot, Verifier(), _server);
+        var preparer = new UpdatePreparer(dataRoot, Verifier(), _server);
 
         var damaged = await PrepareAsync(preparer, "1.4.0");
         var other = await PrepareAsync(preparer, "1.5.0");

@@ -46,7 +46,8 @@ internal sealed class PipeServer(string pipeName, TunnelManager manager, UpdateP
         await using (pipe.ConfigureAwait(false))
         {
             using var rpc = new ServiceJsonRpc(pipe, logger);
-            rpc.AddLocalRpcTarget(manager, new JsonRpcTargetOptions { NotifyClientOfEvents = true });
+            // Only the contract is reachable, not the manager's host or disposal methods.
+            rpc.AddLocalRpcTarget<ITunnelManager>(manager, new JsonRpcTargetOptions { NotifyClientOfEvents = true });
             rpc.AddLocalRpcTarget(preparer, new JsonRpcTargetOptions { NotifyClientOfEvents = false });
             rpc.StartListening();
             try

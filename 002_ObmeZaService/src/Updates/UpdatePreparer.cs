@@ -11,7 +11,7 @@ namespace ObmeZa.Service.Updates;
 /// Version, lädt das Paket, prüft Größe und SHA-256 und legt es geschützt unter
 /// <c>updates/&lt;Version&gt;/SolteVanSetup-&lt;Version&gt;.exe</c> ab.
 /// </summary>
-public sealed class UpdatePreparer : IDisposable
+public sealed class UpdatePreparer
 {
     private readonly string _updatesDirectory;
     private readonly UpdateManifestVerifier _verifier;
@@ -141,6 +141,4 @@ public sealed class UpdatePreparer : IDisposable
                 Stage = UpdatePreparationStage.Failed, Version = version.ToString(), UserMessage = message
             };
     }
-
-    public void Dispose() => _handler.Dispose();
 }
