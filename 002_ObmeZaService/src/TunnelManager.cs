@@ -154,16 +154,13 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
     {
         var config = WgConfig.Parse(configText);
         string name;
+        var options = new TunnelOptions();
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             name = UniqueName(desiredName);
-            SaveConfig(name, config);
-            SaveOptions(name, new TunnelOptions { LastModified = DateTimeOffset.UtcNow });
             _runtime.TryRemove(name, out _);
-            Log(name, "Verbindung angelegt.");
-            foreach (var diagnostic in config.Diagnostics)
-                Log(name, diagnostic);
+            StoreConfig(name, config, options, "Verbindung angelegt.");
         }
         finally
         {
@@ -171,7 +168,7 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         }
 
         TunnelsChanged?.Invoke(this, EventArgs.Empty);
-        return BuildSummary(name, config, LoadOptions(name));
+        return BuildSummary(name, config, options);
     }
 
     public Task<TunnelSummary> ImportEncryptedAsync(string containerText, string password, string? desiredName,
@@ -181,18 +178,14 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
     public async Task<TunnelSummary> UpdateAsync(string name, string configText, CancellationToken ct)
     {
         var config = WgConfig.Parse(configText, allowKeepExistingKeys: true);
+        TunnelOptions options;
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             name = ResolveName(name);
             config.AdoptKeysFrom(LoadConfig(name));
-            SaveConfig(name, config);
-            var options = LoadOptions(name);
-            options.LastModified = DateTimeOffset.UtcNow;
-            SaveOptions(name, options);
-            Log(name, "Die Konfiguration wurde ersetzt; sie gilt ab dem nächsten Verbindungsaufbau.");
-            foreach (var diagnostic in config.Diagnostics)
-                Log(name, diagnostic);
+            options = LoadOptions(name);
+            StoreConfig(name, config, options, "Die Konfiguration wurde ersetzt; sie gilt ab dem nächsten Verbindungsaufbau.");
         }
         finally
         {
@@ -200,7 +193,18 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         }
 
         TunnelsChanged?.Invoke(this, EventArgs.Empty);
-        return BuildSummary(name, config, LoadOptions(name));
+        return BuildSummary(name, config, options);
+    }
+
+    /// <summary>Speichert eine neue Konfiguration mit Änderungszeit und protokolliert sie samt Hinweisen des Parsers.</summary>
+    private void StoreConfig(string name, WgConfig config, TunnelOptions options, string logText)
+    {
+        SaveConfig(name, config);
+        options.LastModified = DateTimeOffset.UtcNow;
+        SaveOptions(name, options);
+        Log(name, logText);
+        foreach (var diagnostic in config.Diagnostics)
+            Log(name, diagnostic);
     }
 
     public async Task DeleteAsync(string name, CancellationToken ct)
