@@ -75,6 +75,8 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
     {
         foreach (var name in ListNames())
         {
+            if (TakeOverRunning(name))
+                continue;
             var options = LoadOptions(name);
             if (!options.AutoConnect)
                 continue;
@@ -100,6 +102,28 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
 
         _watcher = new Timer(_ => WatchTunnelServices(), null, WatchInterval, WatchInterval);
         return Task.CompletedTask;
+    }
+
+    /// <summary>Übernimmt einen eigenen Tunneldienst, der einen Neustart dieses Dienstes überdauert hat.</summary>
+    private bool TakeOverRunning(string name)
+    {
+        try
+        {
+            if (_services.QueryOwnership(ServicePrefix + name) != ServiceOwnership.Own
+                || _services.Query(ServicePrefix + name) != ServiceRunState.Running)
+                return false;
+        }
+        catch (Win32Exception ex)
+        {
+            _logger.LogWarning(ex, "Der Tunneldienst für \"{Tunnel}\" ließ sich nicht prüfen.", name);
+            return false;
+        }
+
+        var path = RuntimeConfigPath(name);
+        GetRuntime(name).Since = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTimeOffset.UtcNow;
+        SetState(name, TunnelState.Running, null);
+        Log(name, "Die bestehende Verbindung wurde übernommen.");
+        return true;
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
@@ -393,13 +417,16 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
                 FileProtection.Private);
             runtime.AutoConnectPending = false;
             SetState(name, TunnelState.Starting, null);
+            lock (runtime)
+                runtime.Log.Clear();
             Log(name, "Die Verbindung wird aufgebaut …");
             try
             {
                 if (_services.Teardown(ServicePrefix + name, StopTimeout) is not (TeardownResult.NotInstalled or TeardownResult.Stopped))
                 {
-                    FailConnect(name, "Ein anderer Dienst mit dem Namen dieser Verbindung läuft bereits. Bitte wenden Sie sich an Ihren Betreuer.");
-                    return;
+                    const string foreign = "Ein anderer Dienst mit dem Namen dieser Verbindung läuft bereits. Bitte wenden Sie sich an Ihren Betreuer.";
+                    FailConnect(name, foreign);
+                    throw new VpnException(IpcErrorCode.InternalError, foreign);
                 }
 
                 _services.Install(ServicePrefix + name, RuntimeConfigPath(name));
@@ -413,8 +440,9 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
             }
             catch (Win32Exception ex)
             {
-                FailConnect(name, $"Die Verbindung konnte nicht gestartet werden (Windows-Fehler {ex.NativeErrorCode}).");
-                return;
+                var message = $"Die Verbindung konnte nicht gestartet werden (Windows-Fehler {ex.NativeErrorCode}).";
+                FailConnect(name, message);
+                throw new VpnException(IpcErrorCode.InternalError, message, ex);
             }
         }
         finally
@@ -423,6 +451,8 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         }
 
         await WaitUntilRunningAsync(name, runtime).ConfigureAwait(false);
+        if (runtime.State == TunnelState.Failed)
+            throw new VpnException(IpcErrorCode.InternalError, runtime.LastError!);
     }
 
     /// <summary>Wartet außerhalb der Sperre, bis der Tunneldienst läuft und der Adapter offen ist.</summary>
@@ -630,6 +660,9 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         var runtime = GetRuntime(ResolveName(name));
         lock (runtime)
         {
+            // Ein Cursor jenseits des neuesten Eintrags stammt aus einem früheren Dienstlauf.
+            if (cursor > runtime.LastSequence)
+                cursor = null;
             var lines = runtime.Log.Where(entry => cursor is null || entry.Sequence > cursor).ToList();
             return Task.FromResult(new LogResponse
             {

@@ -113,6 +113,53 @@ public class ConnectTests : IDisposable
     }
 
     [Fact]
+    public async Task Connect_ThrowsWhenTheStartFails_AndLeavesAForeignServiceAlone()
+    {
+        await Manager.AddAsync(TestData.Config(), _name, default);
+        var program = Path.Combine(TestData.TempDirectory(), "foreign");
+        File.WriteAllText(program, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(program, (UnixFileMode)0b111_101_101);
+        var foreign = new ObmeZa.Service.Interop.ServiceController(program);
+        foreign.Install("WireGuardTunnel$ELS-" + _name, "none");
+        foreign.Start("WireGuardTunnel$ELS-" + _name);
+
+        var error = await Assert.ThrowsAsync<VpnException>(() => Manager.ConnectAsync(_name, false, false, false, null, default));
+        var status = await Manager.GetStatusAsync(_name, default);
+        var foreignStillRuns = TunnelProcessId is { } pid && Directory.Exists($"/proc/{pid}");
+        foreign.Teardown("WireGuardTunnel$ELS-" + _name, TimeSpan.FromSeconds(5));
+
+        Assert.Contains("anderer Dienst", error.Message);
+        Assert.Equal(TunnelState.Failed, status.State);
+        Assert.Equal(error.Message, status.LastError);
+        Assert.True(foreignStillRuns);
+    }
+
+    [Fact]
+    public async Task ServiceRestart_TakesOverARunningTunnel()
+    {
+        await Manager.AddAsync(TestData.Config(), _name, default);
+        await Manager.SetOptionsAsync(_name, null, null, null, true, default);
+        await Manager.ConnectAsync(_name, false, false, false, null, default);
+        var pid = TunnelProcessId;
+
+        using var restarted = new ManagerFixture(_fixture.DataRoot);
+        await restarted.Manager.StartAsync(default);
+        var status = await restarted.Manager.GetStatusAsync(_name, default);
+        var stats = await restarted.Manager.GetStatsAsync(_name, default);
+        var pidAfterStart = TunnelProcessId;
+        await restarted.Manager.DisconnectAsync(_name, default);
+        await restarted.Manager.StopAsync(default);
+
+        Assert.Equal(TunnelState.Running, status.State);
+        Assert.NotNull(status.Since);
+        Assert.True(stats.Available);
+        Assert.Equal(pid, pidAfterStart);
+        Assert.Null(TunnelProcessId);
+        Assert.False(File.Exists(RuntimeFile));
+        await WaitUntil(() => !Directory.Exists($"/proc/{pid}") || File.ReadAllText($"/proc/{pid}/stat").Contains(") Z"));
+    }
+
+    [Fact]
     public async Task Watcher_NoticesATunnelThatStoppedOnItsOwn()
     {
         await Manager.AddAsync(TestData.Config(), _name, default);

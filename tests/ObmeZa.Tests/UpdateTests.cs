@@ -95,7 +95,7 @@ public class UpdateTests : IDisposable
         Assert.Equal(expected, status.PackagePath);
         Assert.Equal("setup", File.ReadAllText(expected));
         if (!OperatingSystem.IsWindows())
-            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead, File.GetUnixFileMode(expected));
+            Assert.Equal((UnixFileMode)0b111_101_101, File.GetUnixFileMode(expected));
         Assert.True(await preparer.IsUpdateStagingSupportedAsync());
     }
 

@@ -32,8 +32,8 @@ internal enum DirectoryProtection
 
 /// <summary>
 /// Legt Zustandsverzeichnisse und -dateien mit festem Zugriffsschutz an: unter Windows als
-/// Zugriffsliste (SYSTEM und Administratoren, je nach Stufe dazu Benutzer lesend bzw.
-/// durchquerend), sonst als Unix-Modus 0600/0644 bzw. 0700/0755. Dateien werden erst neben dem
+/// Zugriffsliste (SYSTEM und Administratoren, je nach Stufe dazu Benutzer lesend und ausführend bzw.
+/// durchquerend), sonst als Unix-Modus 0600/0755 bzw. 0700/0755. Dateien werden erst neben dem
 /// Ziel geschrieben und dann darüber verschoben.
 /// </summary>
 internal static class ProtectedStateFiles
@@ -98,7 +98,8 @@ internal static class ProtectedStateFiles
 
         var mode = protection == FileProtection.Private
             ? UnixFileMode.UserRead | UnixFileMode.UserWrite
-            : UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead;
+            : UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute
+              | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute;
         var stream = new FileStream(path, new FileStreamOptions
         {
             Mode = FileMode.CreateNew,
@@ -133,7 +134,7 @@ internal static class ProtectedStateFiles
         foreach (var admin in Admins)
             security.AddAccessRule(new FileSystemAccessRule(admin, FileSystemRights.FullControl, AccessControlType.Allow));
         if (protection == FileProtection.ReadOnlyForUsers)
-            security.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.Read, AccessControlType.Allow));
+            security.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
         return security;
     }
 
