@@ -64,6 +64,11 @@ public partial class App : Application
     {
         var menu = new ContextMenu();
         menu.Items.Add(MenuItem("Öffnen", ShowMainWindow));
+        menu.Items.Add(MenuItem("Aktualisierungshinweis anzeigen", () =>
+        {
+            _updates?.RevealUpdateNotice();
+            ShowMainWindow();
+        }));
         menu.Items.Add(MenuItem("Beenden", ExitApplication));
         _tray = new TaskbarIcon { ContextMenu = menu };
         _tray.TrayMouseDoubleClick += (_, _) => ShowMainWindow();

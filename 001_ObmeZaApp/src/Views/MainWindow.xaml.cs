@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Input;
 using ObmeZa.App.Services;
 using ObmeZa.App.ViewModels;
 
@@ -22,6 +23,15 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         ApplyRememberedSize();
         _settings.PropertyChanged += OnSettingsChanged;
         Closing += (_, _) => RememberSize(_settings.ExpertMode);
+    }
+
+    /// <summary>A double-click on a tunnel connects or disconnects it.</summary>
+    private async void OnTunnelDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: TunnelViewModel tunnel } && DataContext is MainViewModel viewModel)
+        {
+            await viewModel.ToggleAsync(tunnel);
+        }
     }
 
     private void OnSettingsChanged(object? sender, PropertyChangedEventArgs e)
