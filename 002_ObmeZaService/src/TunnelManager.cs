@@ -109,8 +109,8 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
     {
         try
         {
-            if (_services.QueryOwnership(ServicePrefix + name) != ServiceOwnership.Own
-                || _services.Query(ServicePrefix + name) != ServiceRunState.Running)
+            if (_services.Query(ServicePrefix + name) != ServiceRunState.Running
+                || _services.QueryOwnership(ServicePrefix + name) != ServiceOwnership.Own)
                 return false;
         }
         catch (Win32Exception ex)
@@ -424,9 +424,7 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
             {
                 if (_services.Teardown(ServicePrefix + name, StopTimeout) is not (TeardownResult.NotInstalled or TeardownResult.Stopped))
                 {
-                    const string foreign = "Ein anderer Dienst mit dem Namen dieser Verbindung läuft bereits. Bitte wenden Sie sich an Ihren Betreuer.";
-                    FailConnect(name, foreign);
-                    throw new VpnException(IpcErrorCode.InternalError, foreign);
+                    throw FailConnect(name, "Ein anderer Dienst mit dem Namen dieser Verbindung läuft bereits. Bitte wenden Sie sich an Ihren Betreuer.");
                 }
 
                 _services.Install(ServicePrefix + name, RuntimeConfigPath(name));
@@ -434,15 +432,12 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
             }
             catch (Win32Exception ex) when (PolicyBlockErrors.Contains(ex.NativeErrorCode))
             {
-                const string blocked = "Windows hat den Start der Verbindung blockiert, vermutlich durch eine Sicherheitsrichtlinie oder einen Virenscanner. Ein Neustart des Computers kann helfen.";
-                FailConnect(name, blocked);
-                throw new VpnException(IpcErrorCode.FileBlocked, blocked, ex);
+                throw FailConnect(name, "Windows hat den Start der Verbindung blockiert, vermutlich durch eine Sicherheitsrichtlinie oder einen Virenscanner. Ein Neustart des Computers kann helfen.",
+                    IpcErrorCode.FileBlocked, ex);
             }
             catch (Win32Exception ex)
             {
-                var message = $"Die Verbindung konnte nicht gestartet werden (Windows-Fehler {ex.NativeErrorCode}).";
-                FailConnect(name, message);
-                throw new VpnException(IpcErrorCode.InternalError, message, ex);
+                throw FailConnect(name, $"Die Verbindung konnte nicht gestartet werden (Windows-Fehler {ex.NativeErrorCode}).", inner: ex);
             }
         }
         finally
@@ -451,11 +446,12 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         }
 
         await WaitUntilRunningAsync(name, runtime).ConfigureAwait(false);
-        if (runtime.State == TunnelState.Failed)
-            throw new VpnException(IpcErrorCode.InternalError, runtime.LastError!);
     }
 
-    /// <summary>Wartet außerhalb der Sperre, bis der Tunneldienst läuft und der Adapter offen ist.</summary>
+    /// <summary>
+    /// Wartet außerhalb der Sperre, bis der Tunneldienst läuft und der Adapter offen ist; scheitert
+    /// der Aufbau dabei, wirft es dessen Fehler.
+    /// </summary>
     private async Task WaitUntilRunningAsync(string name, Runtime runtime)
     {
         var deadline = DateTimeOffset.UtcNow + StartTimeout;
@@ -490,7 +486,7 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
                 try
                 {
                     if (runtime.State == TunnelState.Starting)
-                        FailConnect(name, failure);
+                        throw FailConnect(name, failure);
                 }
                 finally
                 {
@@ -510,12 +506,14 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         return adapter is not null;
     }
 
-    /// <summary>Räumt nach einem gescheiterten Aufbau auf und meldet den Fehler.</summary>
-    private void FailConnect(string name, string message)
+    /// <summary>Räumt nach einem gescheiterten Aufbau auf, meldet den Fehler und liefert ihn für den Aufrufer als Ausnahme.</summary>
+    private VpnException FailConnect(string name, string message, IpcErrorCode code = IpcErrorCode.InternalError,
+        Exception? inner = null)
     {
         TearDown(name);
         SetState(name, TunnelState.Failed, message);
         Log(name, message);
+        return new VpnException(code, message, inner);
     }
 
     public async Task DisconnectAsync(string name, CancellationToken ct)
@@ -530,7 +528,15 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
 
             SetState(name, TunnelState.Stopping, null);
             Log(name, "Die Verbindung wird getrennt …");
-            ReadSessionStats(name, runtime);
+            try
+            {
+                ReadSessionStats(name, runtime);
+            }
+            catch (VpnException)
+            {
+                // The counters of the last poll stay.
+            }
+
             if (TearDown(name))
             {
                 SetState(name, TunnelState.Stopped, null);
@@ -619,15 +625,9 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         var runtime = GetRuntime(name);
         var options = LoadOptions(name);
         var stats = new TunnelStats { TotalRxBytes = options.TotalRxBytes, TotalTxBytes = options.TotalTxBytes };
-        if (runtime.State != TunnelState.Running)
+        if (runtime.State != TunnelState.Running || ReadSessionStats(name, runtime) is not { } current)
             return stats;
 
-        using var adapter = WireGuardAdapter.TryOpen(AdapterPrefix + name);
-        if (adapter is null)
-            return stats;
-        var current = adapter.GetStats();
-        runtime.SessionRxBytes = current.Received;
-        runtime.SessionTxBytes = current.Sent;
         stats.Available = true;
         stats.RxBytes = current.Received;
         stats.TxBytes = current.Sent;
@@ -638,21 +638,15 @@ public sealed class TunnelManager : ITunnelManager, IHostedService, IDisposable
         return stats;
     }
 
-    private static void ReadSessionStats(string name, Runtime runtime)
+    /// <summary>Liest die Zähler des offenen Adapters als Zähler der Sitzung; <c>null</c> ohne Adapter.</summary>
+    private static AdapterStats? ReadSessionStats(string name, Runtime runtime)
     {
-        try
-        {
-            using var adapter = WireGuardAdapter.TryOpen(AdapterPrefix + name);
-            if (adapter?.GetStats() is { } current)
-            {
-                runtime.SessionRxBytes = current.Received;
-                runtime.SessionTxBytes = current.Sent;
-            }
-        }
-        catch (VpnException)
-        {
-            // The counters of the last poll stay.
-        }
+        using var adapter = WireGuardAdapter.TryOpen(AdapterPrefix + name);
+        if (adapter?.GetStats() is not { } current)
+            return null;
+        runtime.SessionRxBytes = current.Received;
+        runtime.SessionTxBytes = current.Sent;
+        return current;
     }
 
     public Task<LogResponse> GetLogAsync(string name, uint? cursor, CancellationToken ct)
