@@ -27,9 +27,7 @@ public sealed class UpdatePreparer
         _handler = handler ?? new SocketsHttpHandler();
     }
 
-    private bool IsSupported => _verifier.Origin is not null && _verifier.Policy.IsProvisioned;
-
-    public Task<bool> IsUpdateStagingSupportedAsync() => Task.FromResult(IsSupported);
+    public Task<bool> IsUpdateStagingSupportedAsync() => Task.FromResult(_verifier.IsConfigured);
 
     public Task<UpdatePreparationStatus> GetUpdatePreparationAsync(CancellationToken ct)
     {
@@ -40,7 +38,7 @@ public sealed class UpdatePreparer
     /// <summary>Startet die Vorbereitung von <paramref name="expectedVersion"/> und liefert den Stand.</summary>
     public Task<UpdatePreparationStatus> PrepareUpdateAsync(string expectedVersion, CancellationToken ct)
     {
-        if (!IsSupported)
+        if (!_verifier.IsConfigured)
             throw new VpnException(IpcErrorCode.NotSupported, "Dieser Dienst ist nicht für Aktualisierungen eingerichtet.");
         if (!UpdateVersion.TryParse(expectedVersion, out var expected))
             throw new VpnException(IpcErrorCode.InvalidConfig, "Die angeforderte Version ist ungültig.");

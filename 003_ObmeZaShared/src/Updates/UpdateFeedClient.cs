@@ -27,7 +27,7 @@ public sealed class UpdateFeedClient : IDisposable
 
     public async Task<UpdateCheckResult> GetLatestAsync(UpdateCheckContext context, CancellationToken ct)
     {
-        if (_verifier.Origin is null || !_verifier.Policy.IsProvisioned)
+        if (!_verifier.IsConfigured)
             return Unavailable(UnavailableText);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(_verifier.Origin.AbsoluteUri.TrimEnd('/') + "/update/feed.json"));

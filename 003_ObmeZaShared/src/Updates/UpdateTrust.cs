@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -59,6 +60,10 @@ public sealed class UpdateManifestVerifier
     public UpdateTrustPolicy Policy { get; }
 
     public Uri? Origin { get; }
+
+    /// <summary>Ein Feed lässt sich nur mit Ursprung und vertrauten Schlüsseln laden.</summary>
+    [MemberNotNullWhen(true, nameof(Origin))]
+    public bool IsConfigured => Origin is not null && Policy.IsProvisioned;
 
     /// <summary>
     /// Liefert das Manifest, wenn <paramref name="signature"/> (IEEE P1363, SHA-256) zu einem
