@@ -65,6 +65,24 @@ public class PipeTests : IDisposable
     }
 
     [Fact]
+    public async Task TunnelView_LetsAFullTunnelTheConfigurationCannotCarryBeTurnedOff()
+    {
+        using var client = await ConnectAsync();
+        await client.AddTunnelAsync(TestData.Config("0.0.0.0/0"), "Voll");
+        await client.SetOptionsAsync("Voll", true, null, null, null);
+        await client.UpdateTunnelAsync("Voll", TestData.Config("0.0.0.0/0", "Table = off"));
+        var errors = new List<Exception>();
+        var tunnel = new ObmeZa.App.ViewModels.TunnelViewModel(client, Assert.Single(await client.ListTunnelsAsync()), errors.Add);
+
+        Assert.True(tunnel.CanEditFullTunnelIpv4);
+        tunnel.FullTunnelIpv4Display = false;
+        for (var i = 0; i < 50 && Assert.Single(await client.ListTunnelsAsync()).FullTunnelIpv4; i++)
+            await Task.Delay(100);
+        Assert.False(Assert.Single(await client.ListTunnelsAsync()).FullTunnelIpv4);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public async Task Client_GetsTheServicesErrorCodeAndMessage()
     {
         using var client = await ConnectAsync();

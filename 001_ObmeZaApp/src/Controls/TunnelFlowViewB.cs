@@ -1305,5 +1305,5 @@ public sealed class TunnelFlowViewB : FrameworkElement
     /// Test hook for render path: synthesizes an OnRender pass into the provided context without a visible window.
     /// Same drawing path as WPF, so tests catch frozen geometry reuse and visual code paths before production.
     /// </summary>
-    internal void RenderForTest(DrawingContext drawingContext) => base.OnRender(drawingContext);
+    internal void RenderForTest(DrawingContext drawingContext) => OnRender(drawingContext);
 }

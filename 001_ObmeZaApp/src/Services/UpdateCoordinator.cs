@@ -739,7 +739,10 @@ public sealed class UpdateCoordinator : ObservableObject, IDisposable
 
 
 
-            _current = ExecuteCheckAsync(_cts.Token);
+            // Started on the pool: its first Publish may block in Invoke, which must not happen
+            // while this lock is held.
+            var token = _cts.Token;
+            _current = Task.Run(() => ExecuteCheckAsync(token));
             return _current;
         }
     }

@@ -729,8 +729,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
             // Each pass makes one connect call. The first call sends no code, so the service
             // decides whether a code is needed at all; a tunnel without one-time codes connects on
             // that first call. Other VpnExceptions leave the method and reach the command's error
-            // handler, and the finally block still clears IsBusy.
-            for (int attempt = 0; attempt < MaxTotpAttempts; attempt++)
+            // handler, and the finally block still clears IsBusy. Sending MaxTotpAttempts codes takes
+            // one pass more than that.
+            for (int attempt = 0; attempt <= MaxTotpAttempts; attempt++)
             {
                 try
                 {
@@ -751,7 +752,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable, IUpdateInstal
                 }
 
                 // The last pass asks for no code it could not send any more.
-                if (attempt == MaxTotpAttempts - 1)
+                if (attempt == MaxTotpAttempts)
                 {
                     break;
                 }

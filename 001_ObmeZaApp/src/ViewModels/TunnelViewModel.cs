@@ -233,14 +233,15 @@ public sealed class TunnelViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The switch is locked when the configuration already routes the whole family. With a block
-    /// reason it stays editable only while on, so it can be turned off but not on.
+    /// The switch is locked when the configuration already routes the whole family and sets its
+    /// own routes; with the routing table off only the stored flag counts, as in the display.
+    /// With a block reason it stays editable only while on, so it can be turned off but not on.
     /// </summary>
     public bool CanEditFullTunnelIpv4 =>
-        !_routesAllIpv4 && (_fullTunnelBlockReason is null || _fullTunnelIpv4);
+        (!_routesAllIpv4 || _routingTableOff) && (_fullTunnelBlockReason is null || _fullTunnelIpv4);
 
     public bool CanEditFullTunnelIpv6 =>
-        !_routesAllIpv6 && (_fullTunnelBlockReason is null || _fullTunnelIpv6);
+        (!_routesAllIpv6 || _routingTableOff) && (_fullTunnelBlockReason is null || _fullTunnelIpv6);
 
     public bool HasFullTunnelNotice => _fullTunnelBlockReason is not null;
 
