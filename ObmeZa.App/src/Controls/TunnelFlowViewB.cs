@@ -500,7 +500,7 @@ public sealed class TunnelFlowViewB : FrameworkElement
     {
         // 12..18 rings; the maximum equals MaxRings, which keeps every index inside the seed
         // arrays.
-        var ringCount = MinRings + (int)Math.Round(load * 6);
+        var ringCount = MinRings + (int)Math.Round(load * (MaxRings - MinRings));
 
         for (var i = 0; i < ringCount; i++)
         {
@@ -567,7 +567,7 @@ public sealed class TunnelFlowViewB : FrameworkElement
     /// <summary>
     /// Ring dash variant: different dash intervals and offsets.
     /// </summary>
-    private static int Variant(int index) => (int)(RingSeedD[index] * 6) % 6;
+    private static int Variant(int index) => (int)(RingSeedD[index] * Palette.RingVariants) % Palette.RingVariants;
 
     /// <summary>
     /// Bright core at the middle of the fiber: halo, wide flare and hot center.

@@ -1367,7 +1367,6 @@ public sealed class UpdateCoordinator : ObservableObject, IDisposable
             {
                 return InstallerStart.Failed;
             }
-            process.Dispose();
             return InstallerStart.Started;
         }
         catch (Exception)

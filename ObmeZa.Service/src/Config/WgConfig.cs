@@ -439,7 +439,7 @@ public sealed class WgConfig
             foreach (string cidr in peer.AllowedIps)
             {
                 // Ungültige Einträge und Einträge der anderen Adressfamilie zählen nicht.
-                if (!TryParsePrefix(cidr, out System.Net.IPAddress? address, out int bits)
+                if (!TryParsePrefix(cidr, out IPAddress? address, out int bits)
                     || address.AddressFamily != family)
                 {
                     continue;
@@ -720,7 +720,7 @@ public sealed class WgConfig
         if (uint.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out _))
         {
             // Tabellennummern gibt es unter Windows nicht; sie werden ignoriert und gemeldet.
-            config.AddDiagnostic($"Der Eintrag „Table“ mit einer Tabellennummer wird unter Windows nicht unterstützt und wurde ignoriert.");
+            config.AddDiagnostic("Der Eintrag „Table“ mit einer Tabellennummer wird unter Windows nicht unterstützt und wurde ignoriert.");
             return false;
         }
 

@@ -98,7 +98,7 @@ public sealed class GatewayPinger : IDisposable {
 				ownAddresses.Add( host );
 		}
 
-		// 1. Das eigene Netz der Schnittstelle. Auch fuer ein netzweites AllowedIPs (default) ist
+		// 2. Das eigene Netz der Schnittstelle. Auch fuer ein netzweites AllowedIPs (default) ist
 		//    die Schnittstellenadresse die zuverlaessigere Wahl.
 		foreach( var entry in config.Interface.Addresses ) {
 			if( !TryParsePrefix( entry, out var host, out int bits ) || host.AddressFamily != AddressFamily.InterNetwork )
@@ -110,7 +110,7 @@ public sealed class GatewayPinger : IDisposable {
 				return gateway;
 		}
 
-		// 2. Das Netz der Gegenstelle.
+		// 3. Das Netz der Gegenstelle.
 		foreach( var peer in config.Peers ) {
 			foreach( var entry in peer.AllowedIps ) {
 				if( !TryParsePrefix( entry, out var host, out int bits ) || host.AddressFamily != AddressFamily.InterNetwork )
